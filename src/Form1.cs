@@ -433,6 +433,7 @@ namespace TestNetworkNode
 		private void buttonStartServer_Click(object sender, System.EventArgs e)
 		{
 			int port;
+			int maxclients;
 			try
 			{
 				// Convert throws on non-numeric or out-of-range text. The catch keeps the server
@@ -444,7 +445,16 @@ namespace TestNetworkNode
 				MessageBox.Show("Please specify a valid number for the port.");
 				return;
 			}
-			server.StartServer(port);
+			try
+			{
+				maxclients = Convert.ToInt32(textMaxClients.Text);
+			}
+			catch
+			{
+				MessageBox.Show("Please specify a valid number for the maximum clients.");
+				return;
+			}
+			server.StartServer(port, maxclients);
 			panelControls.Enabled = true; 
 			panelSettings.Enabled = false; 
 			buttonStopServer.Enabled = true;
