@@ -9,6 +9,9 @@ namespace TestNetworkNode
 	public class Form1 : System.Windows.Forms.Form
 	{
 		new private UDPNetworkNode server = new UDPNetworkNode();
+		// The chat fonts are made once, not once for each message.
+		private Font nameFont = new Font("FixedSys", 10, FontStyle.Bold);
+		private Font messageFont = new Font("FixedSys", 10);
 		
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.ListBox listClients;
@@ -513,10 +516,10 @@ namespace TestNetworkNode
 		{
 			// Font and colour must be set before SelectedText, because they style only the text
 			// inserted at the caret.
-			richtextChatMessages.SelectionFont = new Font("FixedSys", 10, FontStyle.Bold);
+			richtextChatMessages.SelectionFont = nameFont;
 			richtextChatMessages.SelectionColor = color;
 			richtextChatMessages.SelectedText = string.Format("[ {0} ] ", name);
-			richtextChatMessages.SelectionFont = new Font("FixedSys", 10);
+			richtextChatMessages.SelectionFont = messageFont;
 			richtextChatMessages.SelectionColor = Color.Black;
 			richtextChatMessages.SelectedText = string.Format("{0}\n", message);
 		}
@@ -664,11 +667,12 @@ namespace TestNetworkNode
 		}
 
 		/// <summary>
-		/// This expects a selected server. The button is enabled only when a selection existed at
-		/// the last text change.
+		/// The button is enabled when a selection existed at the last text change, but the row may
+		/// have gone since, so nothing is sent when no server is selected.
 		/// </summary>
 		private void buttonSelectedServer_Click(object sender, System.EventArgs e)
 		{
+			if (listServers.SelectedIndex < 0) return;
 			SendMessage(listServers.Items[listServers.SelectedIndex].ToString(),
 				ConnectionType.outgoing);
 		}
@@ -678,6 +682,7 @@ namespace TestNetworkNode
 		/// </summary>
 		private void buttonSelectedClient_Click(object sender, System.EventArgs e)
 		{
+			if (listClients.SelectedIndex < 0) return;
 			SendMessage(listClients.Items[listClients.SelectedIndex].ToString(),
 				ConnectionType.incoming);
 		}

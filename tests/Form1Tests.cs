@@ -69,9 +69,14 @@ namespace TestNetworkNode.Tests
 		{
 			Form1 server;
 			Form1 client = OpenConnected(15231, out server);
+			Control<ListBox>(client, "listServers").SelectedIndex = 0;
+			Control<ListBox>(server, "listClients").SelectedIndex = 0;
 			Call(client, "buttonStopServer_Click", EventArgs.Empty);
 			Assert.Empty(Control<ListBox>(client, "listServers").Items);
 			WaitForItems(server, "listClients", 0);
+			// The Selected buttons send nothing once the selected row has gone.
+			Call(client, "buttonSelectedServer_Click", EventArgs.Empty);
+			Call(server, "buttonSelectedClient_Click", EventArgs.Empty);
 		}
 
 		[Fact]
