@@ -678,7 +678,7 @@ namespace TestNetworkNode
 		}
 
 		/// <summary>
-		/// This expects a selected client, under the same enabling rule as the server button.
+		/// The same holds for a selected client as for a selected server above.
 		/// </summary>
 		private void buttonSelectedClient_Click(object sender, System.EventArgs e)
 		{
