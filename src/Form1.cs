@@ -8,7 +8,7 @@ namespace TestNetworkNode
 {
 	public class Form1 : System.Windows.Forms.Form
 	{
-		new private UDPNetworkNode server = new UDPNetworkNode();
+		private UDPNetworkNode server = new UDPNetworkNode();
 		// The chat fonts are made once, not once for each message.
 		private Font nameFont = new Font("FixedSys", 10, FontStyle.Bold);
 		private Font messageFont = new Font("FixedSys", 10);
