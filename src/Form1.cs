@@ -629,19 +629,18 @@ namespace TestNetworkNode
 				IPAddress.Parse(args[0]),
 				Convert.ToInt32(args[1]), 
 				conntype);
-			Connection connection;
-			connection = server.GetConnection(udpadd);
-				// A null result means the node has no such connection. Then nothing is echoed and
-				// nothing is sent.
-				if (connection != null)
-				{
-					// The local echo goes into the chat box before the send, once for each
-					// recipient found.
-					AddChatMessage("You", textMessage.Text, Color.Purple);
-					// ASCII encoding here must match the ASCII decoding in server_DataReceived, or
-					// text will not round-trip.
-					connection.SendCriticalData(System.Text.Encoding.ASCII.GetBytes(textMessage.Text));
-				}
+			Connection connection = server.GetConnection(udpadd);
+			// A null result means the node has no such connection. Then nothing is echoed and
+			// nothing is sent.
+			if (connection != null)
+			{
+				// The local echo goes into the chat box before the send, once for each
+				// recipient found.
+				AddChatMessage("You", textMessage.Text, Color.Purple);
+				// ASCII encoding here must match the ASCII decoding in server_DataReceived, or
+				// text will not round-trip.
+				connection.SendCriticalData(System.Text.Encoding.ASCII.GetBytes(textMessage.Text));
+			}
 		}
 
 		private void server_DataReceived(Connection connection, byte[] data)
